@@ -60,7 +60,7 @@ namespace DalbeVel.Tests
                 foreach (Process p in Process.GetProcessesByName("node"))
                 {
                     try { if (p.MainModule.FileName == nodeExe) p.Kill(); }
-                    catch (InvalidOperationException) { } // it ended meanwhile
+                    catch { } // it ended meanwhile
                 }
                 Remove("runtime-tools", "zenvivo.js");
             }
