@@ -71,11 +71,7 @@ namespace DalbeVel.Tests
         {
             using (Site site = new Site())
             {
-                site.Put("/installer.json",
-                    "{\"currentVersion\": \"1.1.0\", \"currentBuild\": 2, \"installerUrl\": \"" + site.Root + "setup.exe\"}");
-                Lay("installer-local.json",
-                    "{\"currentVersion\": \"1.0.0\", \"currentBuild\": 1, \"installerApi\": \"" + site.Root + "installer.json\"}");
-                SoltaRioForm form = Show();
+                SoltaRioForm form = ShowWithUpdate(site);
                 try
                 {
                     WaitUntil(() => Get<Panel>(form, "updateBox").Visible, 20);
@@ -115,11 +111,8 @@ namespace DalbeVel.Tests
             string dest = Path.Combine(Path.GetTempPath(), "DalbeVel-Installer-b2.exe");
             using (Site site = new Site())
             {
-                site.Put("/installer.json",
-                    "{\"currentVersion\": \"1.1.0\", \"currentBuild\": 2, \"installerUrl\": \"" + site.Root + "setup.exe\"}");
                 site.Put("/setup.exe", new byte[1048575]);
-                Lay("installer-local.json", "{\"currentVersion\": \"1.0.0\", \"installerApi\": \"" + site.Root + "installer.json\"}");
-                SoltaRioForm form = Show();
+                SoltaRioForm form = ShowWithUpdate(site);
                 try
                 {
                     Button download = Get<Button>(form, "btnDownloadUpdate");
@@ -137,6 +130,16 @@ namespace DalbeVel.Tests
                 }
                 finally { form.Close(); Remove("installer-local.json"); File.Delete(dest); }
             }
+        }
+
+        // The site offers 1.1.0 (build 2) at setup.exe; installer-local.json (1.0.0) points the form at it.
+        private static SoltaRioForm ShowWithUpdate(Site site)
+        {
+            site.Put("/installer.json",
+                "{\"currentVersion\": \"1.1.0\", \"currentBuild\": 2, \"installerUrl\": \"" + site.Root + "setup.exe\"}");
+            Lay("installer-local.json",
+                "{\"currentVersion\": \"1.0.0\", \"currentBuild\": 1, \"installerApi\": \"" + site.Root + "installer.json\"}");
+            return Show();
         }
 
         private static string RepoDir()
