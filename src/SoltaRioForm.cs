@@ -940,7 +940,7 @@ namespace DalbeVel
                     bool alive = st == ServiceControllerStatus.Running
                         || st == ServiceControllerStatus.StartPending
                         || st == ServiceControllerStatus.ContinuePending;
-                    if (alive)
+                    if (alive && !force)
                     {
                         serviceAliveCached = true;
                         return;
