@@ -518,8 +518,7 @@ namespace DalbeVel
             progressLabel.Text = WithLatinDigits("0%");
             updateStatus.Text = "جاري تنزيل التحديث…";
 
-            string build = pendingUpdate.RemoteBuild.ToString();
-            downloadDest = Path.Combine(Path.GetTempPath(), "DalbeVel-Installer-b" + build + ".exe");
+            downloadDest = Path.Combine(Path.GetTempPath(), "DalbeVel-Installer-b" + pendingUpdate.RemoteBuild + ".exe");
             try { if (File.Exists(downloadDest)) File.Delete(downloadDest); } catch { }
 
             string url = pendingUpdate.InstallerUrl;
@@ -633,8 +632,7 @@ namespace DalbeVel
             if (string.IsNullOrEmpty(exePath) || !File.Exists(exePath))
                 throw new Exception("ملف المثبّت غير موجود");
             // Reject truncated downloads.
-            FileInfo fi = new FileInfo(exePath);
-            if (fi.Length < 1048576L) throw new Exception("ملف المثبّت غير مكتمل");
+            if (new FileInfo(exePath).Length < 1048576L) throw new Exception("ملف المثبّت غير مكتمل");
 
             // Clear the Zone.Identifier stream so Windows does not block the downloaded installer.
             try
@@ -841,8 +839,7 @@ namespace DalbeVel
             {
                 try
                 {
-                    Action a = delegate { SetStatus(online, message); };
-                    BeginInvoke(a);
+                    BeginInvoke(new Action(delegate { SetStatus(online, message); }));
                 }
                 catch { }
             }
@@ -1126,8 +1123,7 @@ namespace DalbeVel
             {
                 TryStopServiceCore(15000);
                 string nodeExe = Path.Combine(appDir, "runtime-tools", "node", "node.exe");
-                Process[] np = Process.GetProcessesByName("node");
-                foreach (Process p in np)
+                foreach (Process p in Process.GetProcessesByName("node"))
                 {
                     try
                     {
