@@ -929,7 +929,7 @@ namespace DalbeVel
             startAttempts++;
 
             startBusy = true;
-            ThreadPool.QueueUserWorkItem(delegate(object a)
+            ThreadPool.QueueUserWorkItem(delegate
             {
                 try
                 {
